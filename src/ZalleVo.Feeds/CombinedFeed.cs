@@ -180,7 +180,7 @@ public sealed class CombinedFeed<TSource, TResult> : IFeed<TResult>, IDisposable
         else if (hasAnyError)
         {
             newState = _resultFeed.HasError ? FeedState.HasError : 
-                      _resultFeed.HasValue ? FeedState.HasValue : FeedState.None;
+                      _resultFeed.HasValue ? FeedState.HasValue : FeedState.Undefined;
         }
         else if (hasAllValues)
         {
@@ -188,7 +188,7 @@ public sealed class CombinedFeed<TSource, TResult> : IFeed<TResult>, IDisposable
         }
         else
         {
-            newState = FeedState.None;
+            newState = FeedState.Undefined;
         }
 
         if (_resultFeed.State != newState)

@@ -34,6 +34,18 @@ public enum FeedState
     /// This happens when: after failed loading data probably due to network error
     /// </summary>
     HasError = 1 << 2,
+
+    /// <summary>
+    /// Background reload is running while the last value stays available as stale data.
+    /// This happens when: while reloading data after a successful load
+    /// </summary>
+    Refreshing = Loading | HasValue,
+
+    /// <summary>
+    /// Background reload is running after a failed load, the error stays available.
+    /// This happens when: while reloading data after a failed load
+    /// </summary>
+    Retrying = Loading | HasError,
 }
 
 /// <summary>

@@ -109,7 +109,7 @@ public static class FeedCombineExtensions
                 else if (hasAnyError)
                 {
                     newState = combinedFeed.HasError ? FeedState.HasError :
-                              combinedFeed.HasValue ? FeedState.HasValue : FeedState.None;
+                              combinedFeed.HasValue ? FeedState.HasValue : FeedState.Undefined;
                 }
                 else if (hasBothValues)
                 {
@@ -117,7 +117,7 @@ public static class FeedCombineExtensions
                 }
                 else
                 {
-                    newState = FeedState.None;
+                    newState = FeedState.Undefined;
                 }
 
                 if (combinedFeed.State != newState)
@@ -248,7 +248,7 @@ public static class FeedCombineExtensions
                 else if (hasAnyError)
                 {
                     newState = combinedFeed.HasError ? FeedState.HasError :
-                              combinedFeed.HasValue ? FeedState.HasValue : FeedState.None;
+                              combinedFeed.HasValue ? FeedState.HasValue : FeedState.Undefined;
                 }
                 else if (hasAllValues)
                 {
@@ -256,7 +256,7 @@ public static class FeedCombineExtensions
                 }
                 else
                 {
-                    newState = FeedState.None;
+                    newState = FeedState.Undefined;
                 }
 
                 if (combinedFeed.State != newState)
