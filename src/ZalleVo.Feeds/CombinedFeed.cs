@@ -184,7 +184,7 @@ public sealed class CombinedFeed<TSource, TResult> : IFeed<TResult>, IDisposable
         }
         else if (hasAllValues)
         {
-            newState = FeedState.HasValue;
+            newState = _resultFeed.HasValue ? FeedState.HasValue : _resultFeed.State;
         }
         else
         {

@@ -113,7 +113,7 @@ public static class FeedCombineExtensions
                 }
                 else if (hasBothValues)
                 {
-                    newState = FeedState.HasValue;
+                    newState = combinedFeed.HasValue ? FeedState.HasValue : combinedFeed.State;
                 }
                 else
                 {
@@ -252,7 +252,7 @@ public static class FeedCombineExtensions
                 }
                 else if (hasAllValues)
                 {
-                    newState = FeedState.HasValue;
+                    newState = combinedFeed.HasValue ? FeedState.HasValue : combinedFeed.State;
                 }
                 else
                 {
