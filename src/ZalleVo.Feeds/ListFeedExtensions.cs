@@ -47,7 +47,8 @@ public static class ListFeedExtensions
             if (e.Change is ListChange<TSource>.ListReset
                 || e.Change is ListChange<TSource>.ItemAdded
                 || e.Change is ListChange<TSource>.ItemRemoved
-                || e.Change is ListChange<TSource>.ItemMoved)
+                || e.Change is ListChange<TSource>.ItemMoved
+                || e.Change is ListChange<TSource>.BatchChange)
             {
                 // For indexed selectors, recompute everything on index changes
                 var sourceItems = source.Value;
@@ -403,7 +404,7 @@ public static class ListFeedExtensions
         {
             case ListChange<T>.ItemAdded added:
                 // Shift indices >= added.Index by 1
-                for (int i = 0; i < indexMap.Count; i++)
+                for (int i = indexMap.Count - 1; i >= 0; i--)
                 {
                     if (indexMap[i] >= added.Index)
                     {
@@ -489,6 +490,7 @@ public static class ListFeedExtensions
 
                 break;
 
+            case ListChange<T>.ItemMoved:
             case ListChange<T>.ListReset:
             case ListChange<T>.BatchChange:
                 // Rebuild everything
