@@ -224,7 +224,7 @@ public sealed class Feed<T> : IFeed<T>, IDisposable
         ArgumentNullException.ThrowIfNull(asyncEnumerable);
 
         Feed<T>? feedRef = null;
-        var feed = new Feed<T>(_ => Task.FromResult<T>(default!), autoLoad: false)
+        var feed = new Feed<T>(_ => feedRef!.WaitForValueAsync(), autoLoad: false)
         {
             State = FeedState.Loading,
         };
@@ -234,9 +234,9 @@ public sealed class Feed<T> : IFeed<T>, IDisposable
         _ = Task.Run(
                 async () =>
                 {
+                    bool isFirst = true;
                     try
                     {
-                        bool isFirst = true;
                         await foreach (
                             T item in asyncEnumerable.WithCancellation(cancellationToken)
                         )
@@ -257,10 +257,15 @@ public sealed class Feed<T> : IFeed<T>, IDisposable
                                 feedRef.UpdateValue(item);
                             }
                         }
+
+                        if (isFirst)
+                            throw new InvalidOperationException(
+                                "Async enumerable completed without producing any values"
+                            );
                     }
-                    catch (OperationCanceledException)
+                    catch (OperationCanceledException) when (!isFirst)
                     {
-                        // Cancellation is expected - don't set error states
+                        // Cancellation after the first value is expected - don't set error states
                     }
                     catch (Exception ex)
                     {
@@ -270,8 +275,7 @@ public sealed class Feed<T> : IFeed<T>, IDisposable
                             feedRef.SetState(FeedState.HasError, ex, default!);
                         }
                     }
-                },
-                cancellationToken // Pass CT through to background task
+                }
             );
 
         return feed;
@@ -432,7 +436,7 @@ public sealed class Feed<T> : IFeed<T>, IDisposable
         {
             if (!cancellationToken.IsCancellationRequested)
             {
-                SetState(FeedState.HasError, ex, default!);
+                SetState(HasValue ? FeedState.HasValue | FeedState.HasError : FeedState.HasError, ex, Value!);
             }
         }
     }
@@ -445,7 +449,7 @@ public sealed class Feed<T> : IFeed<T>, IDisposable
     {
         return Feed<TResult>.Create(async ct =>
         {
-            T value = await _loadFunc(ct);
+            T value = await this;
             return selector(value);
         });
     }
@@ -575,21 +579,14 @@ public sealed class Feed<T> : IFeed<T>, IDisposable
     /// </summary>
     private async Task<T> WaitForValueAsync()
     {
-        // If already has value, return immediately
-        if (HasValue && Value != null)
-            return Value;
-
-        if (HasError && Error != null)
-            throw Error;
-
         var tcs = new TaskCompletionSource<T>();
 
-        // Set up listener for state changes
+        // Set up listener for state changes before the state is checked, so no change is missed
         EventHandler<FeedStateChangedEventArgs> handler = (sender, e) =>
         {
-            if (e.NewState.HasFlag(FeedState.HasValue) && Value != null)
+            if (e.NewState.HasFlag(FeedState.HasValue))
             {
-                tcs.TrySetResult(Value);
+                tcs.TrySetResult(Value!);
             }
             else if (e.NewState.HasFlag(FeedState.HasError) && Error != null)
             {
@@ -601,6 +598,13 @@ public sealed class Feed<T> : IFeed<T>, IDisposable
 
         try
         {
+            // If already has value, return immediately
+            if (HasValue)
+                return Value!;
+
+            if (HasError && Error != null)
+                throw Error;
+
             // Wait for the value or error
             return await tcs.Task;
         }

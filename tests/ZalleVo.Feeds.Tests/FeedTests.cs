@@ -61,6 +61,8 @@ public class FeedTests
         Assert.Equal(5, feed.Value);
 
         Assert.Equal(3, await Feed<int>.FromValue(3));
+        var awaitNull = Task.Run(async () => await Feed<string?>.FromValue(null));
+        Assert.Null(await awaitNull.WaitAsync(TimeSpan.FromSeconds(5)));
         await Assert.ThrowsAsync<TimeoutException>(async () => await Feed<int>.FromError(new TimeoutException()));
     }
 
@@ -82,6 +84,13 @@ public class FeedTests
         await feed.RefreshAsync();
         Assert.Equal((FeedState.Retrying, error), states[0]);
         Assert.Equal(FeedState.HasError, states[1].Item1);
+
+        var loads = 0;
+        var stale = Feed<int>.Create(ct => loads++ == 0 ? Load(1, ct) : Task.FromException<int>(new IOException()));
+        await stale;
+        await stale.RefreshAsync();
+        Assert.Equal(FeedState.HasValue | FeedState.HasError, stale.State);
+        Assert.Equal(1, stale.Value);
     }
 
     [Fact]
@@ -107,6 +116,11 @@ public class FeedTests
     {
         var feed = Feed<int>.Create(ct => Load(4, ct));
         Assert.Equal("8", await feed.Select(v => (v * 2).ToString()));
+
+        var connections = 0;
+        var live = Feed<int>.FromAsyncEnumerable(ct => Stream(++connections * 4, 1, ct: ct));
+        Assert.Equal("8", await live.Select(v => (v * 2).ToString()));
+        Assert.Equal(1, connections);
     }
 
     [Fact]
@@ -157,6 +171,18 @@ public class FeedTests
         await Until(feed, f => f.HasError);
         Assert.Equal([1, 2, 3], values);
         Assert.IsType<IOException>(feed.Error);
+
+        var single = Feed<int>.FromAsyncEnumerable(Stream(5, 1));
+        await single;
+        await single.RefreshAsync();
+        Assert.Equal(5, single.Value);
+
+        var empty = Feed<int>.FromAsyncEnumerable(Stream(1, 0));
+        await Until(empty, f => f.HasError);
+        Assert.IsType<InvalidOperationException>(empty.Error);
+        var cancelled = Feed<int>.FromAsyncEnumerable(Stream(1, 1), new CancellationToken(true));
+        await Until(cancelled, f => f.HasError);
+        Assert.IsAssignableFrom<OperationCanceledException>(cancelled.Error);
     }
 
     [Fact]
