@@ -199,17 +199,13 @@ public sealed class CombinedFeed<TSource, TResult> : IFeed<TResult>, IDisposable
 
     private static async Task<TSource> WaitForValueAsync(Feed<TSource> feed, CancellationToken ct)
     {
-        // If feed already has a value, return it
-        if (feed.HasValue && feed.Value != null)
-            return feed.Value;
-
         var tcs = new TaskCompletionSource<TSource>();
 
         void OnStateChanged(object? sender, FeedStateChangedEventArgs e)
         {
-            if (e.NewState.HasFlag(FeedState.HasValue) && feed.Value != null)
+            if (e.NewState.HasFlag(FeedState.HasValue))
             {
-                tcs.TrySetResult(feed.Value);
+                tcs.TrySetResult(feed.Value!);
             }
             else if (e.NewState.HasFlag(FeedState.HasError) && feed.Error != null)
             {
@@ -220,6 +216,13 @@ public sealed class CombinedFeed<TSource, TResult> : IFeed<TResult>, IDisposable
         feed.StateChanged += OnStateChanged;
         try
         {
+            // If feed already has a value or an error, return or throw it
+            if (feed.HasValue)
+                return feed.Value!;
+
+            if (feed.HasError && feed.Error != null)
+                throw feed.Error;
+
             using var registration = ct.Register(() => tcs.TrySetCanceled(ct));
             return await tcs.Task;
         }

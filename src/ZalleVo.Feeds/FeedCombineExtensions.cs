@@ -317,17 +317,13 @@ public static class FeedCombineExtensions
 
     private static async Task<T> WaitForValueAsync<T>(Feed<T> feed, CancellationToken ct)
     {
-        // If feed already has a value, return it
-        if (feed.HasValue && feed.Value != null)
-            return feed.Value;
-
         var tcs = new TaskCompletionSource<T>();
 
         void OnStateChanged(object? sender, FeedStateChangedEventArgs e)
         {
-            if (e.NewState.HasFlag(FeedState.HasValue) && feed.Value != null)
+            if (e.NewState.HasFlag(FeedState.HasValue))
             {
-                tcs.TrySetResult(feed.Value);
+                tcs.TrySetResult(feed.Value!);
             }
             else if (e.NewState.HasFlag(FeedState.HasError) && feed.Error != null)
             {
@@ -338,6 +334,13 @@ public static class FeedCombineExtensions
         feed.StateChanged += OnStateChanged;
         try
         {
+            // If feed already has a value or an error, return or throw it
+            if (feed.HasValue)
+                return feed.Value!;
+
+            if (feed.HasError && feed.Error != null)
+                throw feed.Error;
+
             using var registration = ct.Register(() => tcs.TrySetCanceled(ct));
             return await tcs.Task;
         }

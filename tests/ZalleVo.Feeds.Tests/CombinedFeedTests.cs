@@ -69,6 +69,9 @@ public class CombinedFeedTests
 
         await Until(sum, f => f.HasError);
         Assert.IsType<InvalidOperationException>(sum.Error);
+
+        var failed = CombinedFeed<int, int>.Combine(values => values.Sum(), a, Feed<int>.FromError(new IOException()));
+        Assert.Equal(FeedState.HasError, failed.State);
     }
 
     [Fact]
@@ -103,5 +106,7 @@ public class CombinedFeedTests
     {
         var condition = Feed<bool>.Create(ct => Load(false, ct));
         Assert.Equal("off", await condition.Switch(Feed<string>.FromValue("on"), Feed<string>.FromValue("off")));
+        var failed = Feed<bool>.FromError(new IOException()).Switch(Feed<string>.FromValue("on"), Feed<string>.FromValue("off"));
+        Assert.Equal(FeedState.HasError, failed.State);
     }
 }
