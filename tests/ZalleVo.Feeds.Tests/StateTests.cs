@@ -73,8 +73,11 @@ public class StateTests
         state.Upsert(6);
         Assert.True(state.IsDirty);
 
+        var properties = new List<string?>();
+        state.PropertyChanged += (_, e) => properties.Add(e.PropertyName);
         await state.RevertAsync();
         Assert.Equal(10, state.Value);
+        Assert.Contains(nameof(state.IsLoading), properties);
         Assert.False(state.IsDirty);
 
         state.MarkDirty();
@@ -85,6 +88,15 @@ public class StateTests
         state.Reset(3);
         Assert.Equal(3, state.Value);
         Assert.False(state.IsDirty);
+
+        var list = State<List<int>>.FromValue([1], validateFunc: items => items.Count > 1 ? ValidationResult.Error("one only") : ValidationResult.Success);
+        list.Update(items =>
+        {
+            items.Add(2);
+            return items;
+        });
+        Assert.True(list.IsDirty);
+        Assert.True(list.HasErrors);
     }
 
     [Fact]
@@ -136,5 +148,10 @@ public class StateTests
         Assert.Equal(3, state.Value);
         Assert.False(state.IsDirty);
         Assert.Equal(2, revertNotified());
+
+        var loading = Feed<string>.Create(ct => Load("", ct));
+        var pending = State<string>.FromFeed(loading, null, value => value.Length == 0 ? ValidationResult.Error("required") : ValidationResult.Success);
+        await Until(loading, f => f.HasValue);
+        Assert.True(pending.HasErrors);
     }
 }

@@ -400,7 +400,16 @@ public sealed class State<T> : IFeed<T>, INotifyPropertyChanged, INotifyDataErro
     /// Useful for updating mutable properties on reference types.
     /// </summary>
     public void Update(Func<T, T> mutator) {
-        Update(mutator(Feed.Value!));
+        var value = mutator(Feed.Value!);
+        if (value is null || !ReferenceEquals(value, Feed.Value)) {
+            Update(value);
+            return;
+        }
+
+        // Changed in place: the saved value is the same instance, so it can't be compared
+        _feed.UpdateValue(value);
+        Validate();
+        IsDirty = true;
     }
 
     /// <summary>
@@ -476,9 +485,7 @@ public sealed class State<T> : IFeed<T>, INotifyPropertyChanged, INotifyDataErro
         if (_loadFunc == null)
             throw new InvalidOperationException("No load function provided");
 
-        _feed.StateChanged -= OnFeedStateChanged;
         await _feed.RefreshAsync();
-        _feed.StateChanged += OnFeedStateChanged;
 
         if (_feed.HasValue && _feed.Value != null) {
             _lastSavedValue = _feed.Value;
@@ -560,6 +567,8 @@ public sealed class State<T> : IFeed<T>, INotifyPropertyChanged, INotifyDataErro
             }
             return;
         }
+
+        if (!HasValue) return;
 
         var oldResult = _validationResult;
         var newResult = _validateFunc(Feed.Value!) ?? ValidationResult.Success;
