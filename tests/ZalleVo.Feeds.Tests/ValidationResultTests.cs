@@ -38,6 +38,7 @@ public class ValidationResultTests
 
         Assert.Equal(["a", "b"], fromArray.GetErrors(""));
         Assert.False(fromList.HasErrors);
+        fromList.AddError("changed");
         Assert.Empty(ValidationResult.FromErrors(null).AllErrors);
     }
 }

@@ -9,7 +9,7 @@ public sealed class ValidationResult {
     private readonly Dictionary<string, List<string>> _errors = new(StringComparer.Ordinal);
 
     /// <summary>Gets a successful validation result.</summary>
-    public static ValidationResult Success { get; } = new();
+    public static ValidationResult Success => new();
 
     /// <summary>Gets a value indicating whether validation produced errors.</summary>
     public bool HasErrors => _errors.Count > 0;
