@@ -428,7 +428,7 @@ public sealed class Feed<T> : IFeed<T>, IDisposable
             // If no HasValue or HasError flag, set it from current state
             if (loadingState == FeedState.Undefined)
             {
-                loadingState = HasValue ? FeedState.HasValue : HasError ? FeedState.HasError : 0;
+                loadingState = HasValue ? FeedState.HasValue : HasError ? FeedState.HasError : FeedState.Undefined;
             }
             SetState(loadingState, Error, Value);
         }
