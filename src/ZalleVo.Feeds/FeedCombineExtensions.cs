@@ -36,7 +36,7 @@ public static class FeedCombineExtensions
         return CombineWithInternal(feed1, feed2, selector, refreshCommand);
     }
 
-    // Internal implementation that both do call 
+    // Internal implementation that both overloads call
     private static CombinedFeedHandle<TResult> CombineWithInternal<T1, T2, TResult>(
         Feed<T1> feed1,
         Feed<T2> feed2,
@@ -55,8 +55,7 @@ public static class FeedCombineExtensions
         }, refreshCommand!);
 
         // Subscribe to state changes
-        EventHandler<FeedStateChangedEventArgs>? handler = null!;
-        handler = (sender, e) =>
+        EventHandler<FeedStateChangedEventArgs> handler = (sender, e) =>
         {
             UpdateCombinedFeedState();
 
@@ -177,7 +176,7 @@ public static class FeedCombineExtensions
         return CombineWithInternal(feed1, feed2, feed3, selector, refreshCommand);
     }
 
-    // Internal implementation that both calls
+    // Internal implementation that both overloads call
     private static CombinedFeedHandle<TResult> CombineWithInternal<T1, T2, T3, TResult>(
         Feed<T1> feed1,
         Feed<T2> feed2,
@@ -196,8 +195,7 @@ public static class FeedCombineExtensions
             return selector(task1.Result, task2.Result, task3.Result);
         }, refreshCommand!);
 
-        EventHandler<FeedStateChangedEventArgs>? handler = null!;
-        handler = (sender, e) =>
+        EventHandler<FeedStateChangedEventArgs> handler = (sender, e) =>
         {
             UpdateCombinedFeedState();
 
