@@ -615,9 +615,7 @@ public sealed class State<T> : IFeed<T>, INotifyPropertyChanged, INotifyDataErro
             return _validationResult.AllErrors;
 
         // Return all errors for this property
-        var errors = _validationResult.GetErrors(propertyName);
-
-        return errors;
+        return _validationResult.GetErrors(propertyName);
     }
 
     /// <summary>
