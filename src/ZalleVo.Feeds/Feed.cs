@@ -423,6 +423,10 @@ public sealed class Feed<T> : IFeed<T>, IDisposable
         }
         catch (OperationCanceledException)
         {
+            // A newer load has started and owns the state
+            if (!_disposed && cancellationToken != (_currentCts?.Token ?? default))
+                return;
+
             // Reset Loading flag and preserve existing flags
             loadingState = this.State & ~FeedState.Loading;
             // If no HasValue or HasError flag, set it from current state

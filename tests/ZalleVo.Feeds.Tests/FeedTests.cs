@@ -137,6 +137,20 @@ public class FeedTests
         feed.Cancel();
         await refresh;
         Assert.Equal(FeedState.Undefined, feed.State);
+
+        // A load cancelled by a later refresh leaves the refresh's Loading state alone
+        var slow = Feed<int>.CreateDeferred(async ct =>
+        {
+            try { await Task.Delay(Timeout.Infinite, ct); }
+            finally { await Task.Delay(20, CancellationToken.None); }
+            return 1;
+        });
+        var first = slow.RefreshAsync();
+        var second = slow.RefreshAsync();
+        await first;
+        Assert.True(slow.IsLoading);
+        slow.Cancel();
+        await second;
     }
 
     [Fact]
