@@ -301,6 +301,7 @@ public sealed class Feed<T> : IFeed<T>, IDisposable
                 // Cancel previous streaming setup if it exists
                 if (!streamingCts!.IsCancellationRequested)
                     streamingCts.Cancel();
+                streamingCts.Dispose();
                 streamingCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
 
                 IAsyncEnumerable<T> asyncEnumerable = asyncEnumerableFactory(streamingCts.Token);
