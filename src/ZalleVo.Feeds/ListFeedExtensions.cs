@@ -386,8 +386,12 @@ public static class ListFeedExtensions
                 editor.Move(moved.OldIndex, moved.NewIndex);
                 break;
 
-            case ListChange<TSource>.ListReset:
+            case ListChange<TSource>.ListReset reset:
                 editor.Clear();
+                for (int i = 0; i < reset.NewItems.Count; i++)
+                {
+                    editor.Insert(i, selector(reset.NewItems[i]));
+                }
                 break;
         }
     }

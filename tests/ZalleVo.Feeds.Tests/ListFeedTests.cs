@@ -138,6 +138,25 @@ public class ListFeedTests
         Assert.Equal(["0:9", "1:9", "2:8", "3:7", "4:1"], indexed.Value);
     }
 
+    private sealed class ChangeSource : IListFeed<int>
+    {
+        public IReadOnlyList<int> Value { get; set; } = [];
+        public event EventHandler<FeedStateChangedEventArgs> StateChanged { add { } remove { } }
+        public event EventHandler<ListChangedEventArgs<int>>? ItemsChanged;
+        public void Raise(ListChange<int> change) => ItemsChanged?.Invoke(this, ListChangedEventArgs<int>.Rent(change));
+    }
+
+    [Fact]
+    public void Select_MapsTheItemsOfAResetInsideABatch()
+    {
+        var source = new ChangeSource { Value = [1] };
+        var doubled = source.Select(x => x * 2);
+
+        source.Raise(ListChange<int>.Batch([ListChange<int>.Reset([3, 4]), ListChange<int>.Add(5, 2)]));
+
+        Assert.Equal([6, 8, 10], doubled.Value);
+    }
+
     [Fact]
     public void AggregateAndAsFeed_FollowTheSource()
     {
