@@ -112,6 +112,15 @@ public class StateTests
         await Assert.ThrowsAsync<IOException>(() => state.SaveAsync());
         Assert.IsType<IOException>(Assert.Single(completed).Error);
         Assert.True(state.IsDirty);
+
+        var release = new TaskCompletionSource();
+        var slow = State<int>.FromValue(1, (_, _) => release.Task);
+        slow.Update(2);
+        var save = slow.SaveAsync();
+        slow.Update(3);
+        release.SetResult();
+        await save;
+        Assert.True(slow.IsDirty);
     }
 
     [Fact]

@@ -463,9 +463,10 @@ public sealed class State<T> : IFeed<T>, INotifyPropertyChanged, INotifyDataErro
         Exception? error = null;
 
         try {
-            await _saveFunc(Feed.Value, cancellationToken);
-            _lastSavedValue = Feed.Value;
-            IsDirty = false;
+            var value = Feed.Value;
+            await _saveFunc(value, cancellationToken);
+            _lastSavedValue = value;
+            IsDirty = !EqualityComparer<T>.Default.Equals(Feed.Value, value);
         }
         catch (Exception ex) {
             error = ex;
